@@ -81,7 +81,8 @@ namespace SyroNor.Utils.Emailer
             catch (Exception ex)
             {
                 // A failure while sending is rethrown by SendEmail and ends up here; the result
-                // stays 0 and the tool waits for a key.
+                // becomes 1 and the tool waits for a key.
+                result = 1;
                 Console.WriteLine(ex.Message);
                 Console.ReadKey(true);
             }
@@ -123,9 +124,8 @@ namespace SyroNor.Utils.Emailer
             }
 
             // The name is rebuilt with a capital first letter because Enum.IsDefined compares
-            // case-sensitively ("hIGH" becomes "High"). A one-letter value skips this check and
-            // then fails in Enum.Parse when sending.
-            if (args.ContainsKey(PRIORITY) && args[PRIORITY].Length > 1 &&
+            // case-sensitively ("hIGH" becomes "High"). Only an empty value skips this check.
+            if (args.ContainsKey(PRIORITY) && args[PRIORITY].Length > 0 &&
                 !Enum.IsDefined(typeof(MailPriority), (args[PRIORITY].Substring(0, 1).ToUpper() + args[PRIORITY].Substring(1).ToLower())))
             {
                 Console.WriteLine(string.Format("Unknown value provided for /{0} ({1}), use High, Low or Normal.", PRIORITY, args[PRIORITY]));
@@ -165,10 +165,8 @@ namespace SyroNor.Utils.Emailer
             }
 
             // Mandatory values
-            if (result && (!args.ContainsKey(SERVER) || !args.ContainsKey(TO) || !args.ContainsKey(FROM)))
+            if (!args.ContainsKey(SERVER) || !args.ContainsKey(TO) || !args.ContainsKey(FROM))
             {
-                // Mandatory values are checked only when the earlier checks passed, so this
-                // message never stacks on other errors.
                 Console.WriteLine(string.Format("You must provide values for mandatory arguments: /{0}, /{1} and /{2}.", SERVER, TO, FROM));
                 result = false;
             }
@@ -289,13 +287,8 @@ namespace SyroNor.Utils.Emailer
                 Console.ForegroundColor = ConsoleColor.Red;
                 Console.WriteLine();
                 // The exception is rethrown so Main prints its message; the red color set here
-                // still applies while it does so.
+                // still applies while it does so; Main resets the colors.
                 throw;
-            }
-            finally
-            {
-                // Reset console colors
-                Console.ResetColor();
             }
         }
 
@@ -386,7 +379,7 @@ namespace SyroNor.Utils.Emailer
                 result = AlternateView.CreateAlternateViewFromString(sanitizedHtml, Encoding.UTF8, "text/html");
                 // Second pass: attaches each mapped source once as a linked resource. Its id must
                 // match the cid written in the first pass.
-                List<string> processed = new List<string>();
+                HashSet<string> processed = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
                 LinkedResource img;
                 foreach (object imgTag in Regex.Matches(html, @"<img[^>]*>", RegexOptions.Multiline | RegexOptions.IgnoreCase))
@@ -403,9 +396,8 @@ namespace SyroNor.Utils.Emailer
                             // Found a file path for an img SRC
                             src = match.Groups["source"].Value;
 
-                            // The processed list compares case-sensitively, unlike the map, so
-                            // variants differing only in case can be embedded again under the same
-                            // id.
+                            // The processed set ignores case like the map, so each id is
+                            // embedded once.
                             if (sources.ContainsKey(src) && !processed.Contains(src))
                             {
                                 // Keep track of what has been added
