@@ -81,10 +81,11 @@ namespace SyroNor.Utils.Emailer
             catch (Exception ex)
             {
                 // A failure while sending is rethrown by SendEmail and ends up here; the result
-                // becomes 1 and the tool waits for a key.
+                // becomes 1 and the tool waits for a key when its input is a terminal.
                 result = 1;
                 Console.WriteLine(ex.Message);
-                Console.ReadKey(true);
+                if (!Console.IsInputRedirected)
+                    Console.ReadKey(true);
             }
             finally
             {
@@ -194,7 +195,7 @@ namespace SyroNor.Utils.Emailer
             try
             {
                 // Create SMTP client
-                SmtpClient client = new SmtpClient();
+                using SmtpClient client = new SmtpClient();
                 // Server, to and from are guaranteed present by ValidateArguments.
                 client.Host = args[SERVER];
 

@@ -163,15 +163,23 @@ namespace SyroNor.Utils.Emailer.Tests
             var (code, output) = Finish(process, "k");
             Assert.Equal(1, code);
             Assert.Matches(@"\x1b\[31m[^\x1b]*Server does not support secure connections\.", output);
+            // With its input redirected, as in a script, it fails at once without waiting.
+            var info = new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, "Emailer")) { RedirectStandardInput = true, RedirectStandardOutput = true };
+            foreach (string argument in Mail(server.PlainPort, "/body:Hi", "/ssl"))
+                info.ArgumentList.Add(argument);
+            using Process script = Process.Start(info);
+            (code, output) = Finish(script, "");
+            Assert.Equal(1, code);
+            Assert.Contains("Server does not support secure connections.", output);
             Assert.Empty(server.Messages);
         }
 
         [Fact]
         public void ParserReadsEveryFormOfSwitch()
         {
-            StringDictionary args = ArgumentsParser.Parse(new[] { "/A:v", "-b=v", "--c", "v", "/flag", "/q:\"quoted\"", "/a:second", "/file:C:\\x", "/last" });
-            Assert.Equal(new[] { "a", "b", "c", "file", "flag", "last", "q" }, args.Keys.Cast<string>().OrderBy(k => k));
-            Assert.Equal(new[] { "v", "v", "v", "C:\\x", "true", "true", "quoted" }, new[] { "a", "b", "c", "file", "flag", "last", "q" }.Select(k => args[k]));
+            StringDictionary args = ArgumentsParser.Parse(new[] { "/A:v", "-b=v", "--c", "v", "/flag", "/q:\"quoted\"", "/a:second", "/file:C:\\x", "d:C:\\y", "e=v", "/last" });
+            Assert.Equal(new[] { "a", "b", "c", "d", "e", "file", "flag", "last", "q" }, args.Keys.Cast<string>().OrderBy(k => k));
+            Assert.Equal(new[] { "v", "v", "v", "C:\\y", "v", "C:\\x", "true", "true", "quoted" }, new[] { "a", "b", "c", "d", "e", "file", "flag", "last", "q" }.Select(k => args[k]));
         }
     }
 }
