@@ -167,8 +167,8 @@ namespace SyroNor.Utils.Emailer.Tests
             var info = new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, "Emailer")) { RedirectStandardInput = true, RedirectStandardOutput = true };
             foreach (string argument in Mail(server.PlainPort, "/body:Hi", "/ssl"))
                 info.ArgumentList.Add(argument);
-            using Process script = Process.Start(info);
-            (code, output) = Finish(script, "");
+            using Process redirected = Process.Start(info);
+            (code, output) = Finish(redirected, "");
             Assert.Equal(1, code);
             Assert.Contains("Server does not support secure connections.", output);
             Assert.Empty(server.Messages);
