@@ -22,7 +22,7 @@ namespace SyroNor.Utils
    public class ArgumentsParser
    {
       // Variables
-      private static readonly Regex Direct = new Regex("^-{1,2}|^/|^(?=[^=:]+[=:])|=|:", RegexOptions.IgnoreCase | RegexOptions.Compiled);
+      private static readonly Regex Splitter = new Regex("^-{1,2}|^/|^(?=[^=:]+[=:])|=|:", RegexOptions.IgnoreCase | RegexOptions.Compiled);
       /// <summary>
       /// Strips at most one leading and one trailing quote character; the lazy group keeps an inner
       /// quote, so "'a'b'" becomes "a'b".
@@ -48,7 +48,7 @@ namespace SyroNor.Utils
          {
             // Look for new arguments (/arg, -arg, etc); an unprefixed "arg:value" splits at an empty
             // prefix, so it also gives three parts.
-            parts = Direct.Split(item, 3);
+            parts = Splitter.Split(item, 3);
 
             // Split is capped at 3 parts, so only the first separator counts. "/server=a=b" gives
             // "", "server", "a=b", while "/to:a:b" gives "", "to", "a:b".
