@@ -339,7 +339,7 @@ namespace SyroNor.Utils.Emailer
                         match = Regex.Match(imgTag.ToString(), @"img.*src\s*=\s*('|\"")(?<source>.+?)('|\"")", RegexOptions.Multiline | RegexOptions.IgnoreCase);
 
                         // Make sure this src is a physical file address
-                        if (!(match == null) && match.Success && match.Groups.Count > 0 && match.Groups["source"] != null &&
+                        if (match != null && match.Success && match.Groups.Count > 0 && match.Groups["source"] != null &&
                              !Regex.IsMatch(match.Groups["source"].Value, @"^(ht|f)tp(s?)\:\/\/[0-9a-zA-Z]([-.\w]*[0-9a-zA-Z])*(:(0-9)*)*(\/?)([a-zA-Z0-9\-\.\?\,\'\/\\\+&amp;%\$#_]*)?$", RegexOptions.IgnoreCase))
                         {
                             // Found a file path for an img SRC
@@ -353,7 +353,6 @@ namespace SyroNor.Utils.Emailer
                             string imgFinal = string.Empty;
 
                             // Store the name of the img path (src) and the image IDs (cid) we want to
-
                             // replace it with, in a hashtable for lookup in the next step.
                             if (!sources.ContainsKey(src))
                             {
@@ -391,7 +390,7 @@ namespace SyroNor.Utils.Emailer
                         match = Regex.Match(imgTag.ToString(), @"img.*src\s*=\s*('|\"")(?<source>.+?)('|\"")", RegexOptions.Multiline | RegexOptions.IgnoreCase);
 
                         // Make sure this src is a physical file address
-                        if (!(match == null) && match.Success && match.Groups.Count > 0 && match.Groups["source"] != null &&
+                        if (match != null && match.Success && match.Groups.Count > 0 && match.Groups["source"] != null &&
                              !Regex.IsMatch(match.Groups["source"].Value, @"^(ht|f)tp(s?)\:\/\/[0-9a-zA-Z]([-.\w]*[0-9a-zA-Z])*(:(0-9)*)*(\/?)([a-zA-Z0-9\-\.\?\,\'\/\\\+&amp;%\$#_]*)?$", RegexOptions.IgnoreCase))
                         {
                             // Found a file path for an img SRC
