@@ -158,14 +158,15 @@ namespace SyroNor.Utils.Emailer.Tests
         [Fact]
         public void FailedSendPrintsTheErrorInRedWaitsForAKeyAndFails()
         {
-            using Process process = Start(Mail(server.PlainPort, "/body:Hi", "/ssl"));
+            string[] switches = Mail(server.PlainPort, "/body:Hi", "/ssl");
+            using Process process = Start(switches);
             Assert.False(process.WaitForExit(3000));
             var (code, output) = Finish(process, "k");
             Assert.Equal(1, code);
             Assert.Matches(@"\x1b\[31m[^\x1b]*Server does not support secure connections\.", output);
             // With its input redirected, as in a script, it fails at once without waiting.
             var info = new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, "Emailer")) { RedirectStandardInput = true, RedirectStandardOutput = true };
-            foreach (string argument in Mail(server.PlainPort, "/body:Hi", "/ssl"))
+            foreach (string argument in switches)
                 info.ArgumentList.Add(argument);
             using Process redirected = Process.Start(info);
             (code, output) = Finish(redirected, "");
